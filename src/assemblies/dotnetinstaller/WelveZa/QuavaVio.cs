@@ -71,7 +71,7 @@ namespace WelveZa
 			{
 				//create domain
 				AppDomainSetup setup1 = new AppDomainSetup();
-				int nIndex = strPathName.LastIndexOf('\\');
+				int nIndex = strPathName.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
 				setup1.ApplicationBase=strPathName.Substring(0,nIndex);
 				m_Dom= AppDomain.CreateDomain("MyDomain", null, setup1);
 				ObjectHandle objHandle=null;
@@ -85,7 +85,7 @@ namespace WelveZa
 				}
 				if (objHandle==null)
 				{
-					string strNewName= AppDomain.CurrentDomain.BaseDirectory+"\\welveza.dll";
+					string strNewName= System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "welveza.dll");
 					objHandle = 	m_Dom.CreateInstanceFrom(strNewName,"WelveZa.INDomain");
 				}
 				if (objHandle==null)
