@@ -48,9 +48,8 @@ namespace WelveZa
 				if (strName1.Equals(strName2))
 					return true;
 			}
-			catch(Exception e)
+			catch(Exception)
 			{
-				e.Message.ToString();
 				AppDomain.Unload(m_Dom);
 			}
 			return false;
@@ -168,9 +167,8 @@ namespace WelveZa
 
 				return bRetval;
 			}
-			catch(Exception e)
+			catch(Exception)
 			{
-				e.Message.ToString();
 				return false;
 			}
 		    

@@ -98,9 +98,8 @@ namespace WelveZa
 
 				return bRetval;
 			}
-			catch(Exception e)
+			catch(Exception)
 			{
-				e.Message.ToString();
 				return false;
 			}
 		    
