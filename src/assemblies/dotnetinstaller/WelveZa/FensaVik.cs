@@ -136,10 +136,10 @@ namespace WelveZa
 			try
 			{
 				//create domain
-				AppDomainSetup setup1 = new AppDomainSetup();
+				AppDomainSetup setup = new AppDomainSetup();
 				int nIndex = strPathName.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
-				setup1.ApplicationBase=strPathName.Substring(0,nIndex);
-				m_Dom= AppDomain.CreateDomain("MyDomain", null, setup1);
+				setup.ApplicationBase=strPathName.Substring(0,nIndex);
+				m_Dom= AppDomain.CreateDomain("MyDomain", null, setup);
 				ObjectHandle objHandle=null;
 				try
 				{
@@ -159,8 +159,7 @@ namespace WelveZa
 				if (objHandle==null)
 					return false;
 
-				object obj			= objHandle.Unwrap();
-				m_INDom				= (INDomain)obj;
+				m_INDom				= (INDomain)objHandle.Unwrap();
 				bool bRetval		= m_INDom.LoadAssembly(strPathName);
 				if (!bRetval)
 					AppDomain.Unload(m_Dom);
