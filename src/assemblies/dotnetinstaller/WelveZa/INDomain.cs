@@ -291,14 +291,12 @@ namespace WelveZa
 		{
 			string strKeyName;
 			string strSubkey;
-			string strAssemblyName = t.FullName;
+			string strClassName = t.FullName;
 
 			String asmName = t.Assembly.GetName().FullName;
 			string asmVersion = t.Assembly.GetName().Version.ToString();
-			string asmRuntimeVersion = t.Assembly.ImageRuntimeVersion.ToString();
-			string path = t.Assembly.GetName().CodeBase;
+			string asmRuntimeVersion = t.Assembly.ImageRuntimeVersion;
 
-			string roothkey = Microsoft.Win32.Registry.ClassesRoot.Name;
 			if(t.IsClass != true)// we are not interested in non-class types
 				return;
 			// If must have a default constructor (reference: from SDK tlbexp) 
@@ -317,7 +315,7 @@ namespace WelveZa
 			string ProgIDname = null;
 
 			if(attributes.Length == 0)
-				ProgIDname = strAssemblyName;
+				ProgIDname = strClassName;
 			else
 				ProgIDname = ((ProgIdAttribute)attributes[0]).Value;
 
@@ -326,7 +324,7 @@ namespace WelveZa
 				if ( ProgIDname != string.Empty)
 				{
 					strKeyName = ProgIDname;
-					AddRegistryKey(strKeyName, "", strAssemblyName);
+					AddRegistryKey(strKeyName, "", strClassName);
 					AddRegistryKey(strKeyName + @"\CLSID", "", guid );
 				}
 			}
@@ -342,10 +340,10 @@ namespace WelveZa
 				AddRegistryKey(strSubkey, "", ProgIDname);
 			}
 	
-			AddRegistryKey(strKeyName, "", strAssemblyName);
+			AddRegistryKey(strKeyName, "", strClassName);
 			strKeyName = strKeyName + @"\InprocServer32";
 			AddRegistryKey(strKeyName, "", "mscoree.dll");
-			AddRegistryKey(strKeyName, "Class", strAssemblyName);
+			AddRegistryKey(strKeyName, "Class", strClassName);
 			AddRegistryKey(strKeyName, "Assembly", asmName);
 			AddRegistryKey(strKeyName, "ThreadingModel", "Both");
 			AddRegistryKey(strKeyName, "RuntimeVersion", asmRuntimeVersion);
@@ -354,7 +352,7 @@ namespace WelveZa
 			{
 				strKeyName += @"\";
 				strKeyName += asmVersion;
-				AddRegistryKey(strKeyName, "Class", strAssemblyName);
+				AddRegistryKey(strKeyName, "Class", strClassName);
 				AddRegistryKey(strKeyName, "Assembly", asmName);
 				AddRegistryKey(strKeyName, "RuntimeVersion", asmRuntimeVersion);
 			}
@@ -366,11 +364,11 @@ namespace WelveZa
 
 		public void AddRegistryKey(string key, string name, string value)
 		{
-			RegistryValue hashValue = new RegistryValue();
-			hashValue.key = key;
-			hashValue.name = name;
-			hashValue.value = value;
-			m_RegKeys.Add(hashValue);
+			RegistryValue regValue = new RegistryValue();
+			regValue.key = key;
+			regValue.name = name;
+			regValue.value = value;
+			m_RegKeys.Add(regValue);
 		}
 		
 		private class RegistryValue
