@@ -6,7 +6,7 @@ using WelveZa;
 namespace Inspect
 {
 	/// <summary>
-	/// does the installer's part: calls each job of FensaVik and QuavaVio
+	/// does the installer's part: makes each call to FensaVik and QuavaVio
 	/// on an assembly and prints what it returns
 	/// usage: Inspect.exe assembly [other assembly]
 	/// </summary>

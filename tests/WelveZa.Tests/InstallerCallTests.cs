@@ -9,10 +9,10 @@ using Xunit;
 namespace WelveZa.Tests
 {
 	/// <summary>
-	/// runs each job of the library through FensaVik and QuavaVio
+	/// makes each call to FensaVik and QuavaVio
 	/// as the installer does, on assemblies built at run time
 	/// </summary>
-	public class JobTests
+	public class InstallerCallTests
 	{
 		const string strGuid = "0F7A2C3E-5D41-4B7E-9C2A-1E3D5F7A9B0C";
 
